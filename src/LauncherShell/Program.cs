@@ -22,7 +22,7 @@ internal static class Program
     private const string LaunchUri = "fuze-drone://launch";
     private const string AppFolderName = "Fuze Drone Launcher";
     private const string EmbeddedPackage = "FuzeDroneLauncher.Auto_Drone_Log.zip";
-    private const string ExpectedPackageSha256 = "195D1B63513C81D9A00EC6F496B7B46EE0FD4E15E00D92A3C3E356963AA44CC2";
+    private const string ExpectedPackageSha256 = "628AC6DDD61153DD61DDF9C603A05F7FCF4D38BD9CADEA4590BA20D671439CA6";
     private const string NetworkDataPath = @"X:\TALREDEX\SHARE\PD-Drone Logs\PD-Drone Logs-EOD";
     private const string LocalUrl = "http://127.0.0.1:3010";
     private const string SourceSignatureVersion = "quick-v2:";

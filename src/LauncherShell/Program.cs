@@ -410,13 +410,13 @@ internal static class Program
     private static string ComputeSourceSignature(string root)
     {
         var systemFiles = Path.Combine(root, "SystemFiles");
-        var dependencyDirectories = Directory.EnumerateDirectories(systemFiles, "*", SearchOption.TopDirectoryOnly)
+        var appDirectories = Directory.EnumerateDirectories(systemFiles, "*", SearchOption.TopDirectoryOnly)
             .Where(path => !Path.GetFileName(path).Equals("node_modules", StringComparison.OrdinalIgnoreCase))
             .ToArray();
 
         var files = Directory.EnumerateFiles(root, "*", SearchOption.TopDirectoryOnly)
             .Concat(Directory.EnumerateFiles(systemFiles, "*", SearchOption.TopDirectoryOnly))
-            .Concat(dependencyDirectories.SelectMany(path => Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories)))
+            .Concat(appDirectories.SelectMany(path => Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories)))
             .Where(path => !Path.GetRelativePath(root, path).Equals(Path.Combine("SystemFiles", "config.json"), StringComparison.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase);
 
